@@ -34,11 +34,11 @@ namespace VSDCustomAction
             {
                 string strInstallPath = this.Context.Parameters["INSTALLDIR"];
                 // Derives the sibling edition's folder by text swap, e.g. C:\Apps\DataVS2\ becomes
-                // C:\Apps\SVS2\. Every occurrence is replaced, and a path without "DataVS2" stays
-                // unchanged.
+                // C:\Apps\SVS2\. Every occurrence is replaced; a path without "DataVS2" stays
+                // unchanged, and then nothing is deleted, as it is the folder just installed.
                 string strOtherInstallPath = strInstallPath.Replace("DataVS2", "SVS2");
                 DirectoryInfo dir = new DirectoryInfo(strOtherInstallPath);
-                if (dir.Exists)
+                if (strOtherInstallPath != strInstallPath && dir.Exists)
                 {
                     // Recursive delete removes the folder with all its contents.
                     dir.Delete(true);
